@@ -4,7 +4,7 @@ namespace Dravario.Base.Forky;
 /// Version-tracked reference.
 /// </summary>
 /// <typeparam name="T">Value type</typeparam>
-public class ForkyRef<T> : IForkyRef<T>
+public class ForkyRef<T> : IForkyRef<T>, IForkyRef
 {
 	private IForkyVar<T>? _target;
 	IForkyNode? IForkyRef.Target => _target;

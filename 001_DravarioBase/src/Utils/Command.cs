@@ -77,21 +77,17 @@ namespace Dravario.Base.Utils
             var process = new Process() { StartInfo = si };
             
             var sbOut = new StringBuilder();
-            // Lines are appended without separators, so line breaks in the output are lost.
-            process.OutputDataReceived += (object o, DataReceivedEventArgs e) => sbOut.Append(e.Data ?? "");
+            process.OutputDataReceived += (object o, DataReceivedEventArgs e) => { if (e.Data != null) sbOut.AppendLine(e.Data); };
 
             var sbErr = new StringBuilder();
-            process.ErrorDataReceived += (object o, DataReceivedEventArgs e) => sbErr.Append(e.Data ?? "");
+            process.ErrorDataReceived += (object o, DataReceivedEventArgs e) => { if (e.Data != null) sbErr.AppendLine(e.Data); };
 
-            var tcs = new TaskCompletionSource<bool>();
-            process.EnableRaisingEvents = true;
-            // Exited may fire before all output events arrive, so the last lines can be missing.
-            process.Exited += (object o, EventArgs e) => tcs.SetResult(true);
             if (process.Start())
             {
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
-                await tcs.Task;
+                // Waits for the exit and for the end of both redirected streams.
+                await process.WaitForExitAsync();
             }
 
             // When Start returns false, ExitCode is read from a process that never ran.

@@ -1,0 +1,156 @@
+using System.Collections.ObjectModel;
+using System.Threading.Channels;
+using Dravario.Base;
+using Dravario.Base.Utils;
+
+namespace PhotonPixControl.Tests.Base;
+
+public class UtilityTests
+{
+    [Fact]
+    public void CommandReturnsEveryOutputLine()
+    {
+        var result = Command.Run("sh", "-c", "echo a; echo b; echo oops >&2; exit 3");
+
+        Assert.Equal("a\nb\n", result.StdOut);
+        Assert.Equal("oops\n", result.StdErr);
+        Assert.Equal(3, result.ExitCode);
+    }
+
+    [Fact]
+    public async Task ChannelBroadcastFansOutToSubscribers()
+    {
+        var broadcast = new ChannelBroadcast<int>();
+        var first = Channel.CreateUnbounded<int>();
+        var second = Channel.CreateUnbounded<int>();
+        broadcast.Subscribe(first);
+        broadcast.Subscribe(second);
+
+        broadcast.Broadcast(1);
+        broadcast.Unsubscribe(first);
+        broadcast.Broadcast(2);
+
+        Assert.Equal(1, await first.Reader.ReadAsync());
+        Assert.False(first.Reader.TryRead(out _));
+        Assert.Equal(1, await second.Reader.ReadAsync());
+        Assert.Equal(2, await second.Reader.ReadAsync());
+    }
+
+    private class Settings
+    {
+        public int A = 1;
+        public string B = "b";
+    }
+
+    [Fact]
+    public void JsonSettingsStoreSavesLoadsAndOverlays()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var path = Path.Combine(dir, "sub", "settings.json");
+
+        JsonSettingsStore.Save(path, new Settings { A = 5, B = "x" });
+        JsonSettingsStore.Save(path, new Settings { A = 6, B = "y" });
+        Assert.Equal(6, JsonSettingsStore.LoadFromFile<Settings>(path)!.A);
+
+        var target = new Settings();
+        File.WriteAllText(path, "{\"A\": 9}");
+        JsonSettingsStore.OverlayFromFile(path, target);
+        Assert.Equal((9, "b"), (target.A, target.B));
+
+        File.WriteAllText(path, "{not json");
+        Assert.Null(JsonSettingsStore.LoadFromFile<Settings>(path));
+        JsonSettingsStore.OverlayFromFile(path, target);
+        Assert.Equal(9, target.A);
+    }
+
+    [Fact]
+    public void ConfigFileSearchLooksUpThroughParentsInPriorityOrder()
+    {
+        var root = Directory.CreateTempSubdirectory().FullName;
+        var deep = Path.Combine(root, "a", "b");
+        Directory.CreateDirectory(deep);
+        File.WriteAllText(Path.Combine(root, "second.json"), "");
+        File.WriteAllText(Path.Combine(root, "a", "third.json"), "");
+
+        Assert.Equal(Path.Combine(root, "a", "third.json"), ConfigFileSearch.Find(["first.json", "second.json", "third.json"], [deep], 4));
+        Assert.Equal(Path.Combine(root, "second.json"), ConfigFileSearch.Find(["second.json"], [deep], 4));
+        Assert.Null(ConfigFileSearch.Find(["second.json"], [deep], 1));
+        Assert.Contains(Environment.CurrentDirectory, ConfigFileSearch.DefaultBaseDirectories());
+    }
+
+    [Fact]
+    public void KahnSortsAndHuSchedulesLevels()
+    {
+        var edges = new[] { (1, 2), (1, 3), (2, 4), (3, 4) };
+
+        Assert.Equal(new[] { 1, 2, 3, 4 }, edges.KahnAlgorithm());
+        Assert.Empty(new[] { (1, 2), (2, 1) }.KahnAlgorithm());
+
+        var levels = edges.HuScheduler(2);
+        Assert.Equal(new[] { new[] { 1 }, new[] { 2, 3 }, new[] { 4 } }, levels.Select(l => l.Order().ToArray()));
+        Assert.Equal(4, edges.HuScheduler(1).Count);
+    }
+
+    [Fact]
+    public void GuidEncodingsRoundTrip()
+    {
+        var guid = Guid.NewGuid();
+
+        Assert.Equal(guid, guid.ToBase36().ToGuidFromBase36());
+        Assert.Equal(guid, guid.ToBase64().ToGuidFromBase64());
+        Assert.Equal(guid, guid.ToBase16().ToGuidFromBase16());
+        Assert.Equal(32, guid.ToBase16().Length);
+    }
+
+    [Fact]
+    public void RentedListSharesItsArrayUntilTheLastReferenceIsDisposed()
+    {
+        var list = new RentedList<int>(3);
+        list.Data[2] = 7;
+        var copy = list.AddRef();
+
+        list.Dispose();
+        Assert.Empty(list);
+        Assert.Equal(7, copy[2]);
+        Assert.Equal(3, copy.Count);
+        Assert.Throws<ObjectDisposedException>(() => list.AddRef());
+        copy.Dispose();
+
+        using var memory = new RentedMemory<byte>(4);
+        Assert.Equal(4, memory.Memory.Length);
+    }
+
+    [Fact]
+    public void StatusAndTypeIdConversions()
+    {
+        Assert.Throws<ArgumentOutOfRangeException>(() => Status.Throw(Status.OutOfRange("past {0}", 3)));
+        Assert.Throws<FormatException>(() => Status.Throw(Status.InvalidFormat("bad")));
+        Assert.Equal("past 3", Status.OutOfRange("past {0}", 3).Message);
+        Assert.Equal("{x}", Status.NotFound("{x}").Message);
+        Status.Throw(Status.OK());
+        Status.Throw(nint.Zero);
+
+        Assert.Equal(TypeId.Uint16, typeof(ushort).ToTypeId());
+        Assert.Equal(typeof(double), TypeId.Float64.ToType());
+        Assert.Equal(8, TypeId.Int64.Size());
+        Assert.IsType<float[]>(TypeId.Single.CreateArray(2));
+    }
+
+    [Fact]
+    public void SmallHelpersKeepTheirOrder()
+    {
+        var collection = new ObservableCollection<int>([3, 1, 2]);
+        collection.Sort((a, b) => a.CompareTo(b));
+        Assert.Equal(new[] { 1, 2, 3 }, collection);
+
+        var buffer = new ScalarRollingBuffer(3);
+        foreach (var v in new double[] { 1, 2, 3, 4 }) buffer.PushElement(v);
+        Assert.Equal(new double[] { 2, 3, 4 }, buffer.RetrieveData());
+
+        var random = new XorShift32(1);
+        Assert.Equal(270369u, random.Next());
+
+        var path = AppDataPaths.ForApp("PhotonPixControl.Tests", "x.json");
+        Assert.True(Directory.Exists(Path.GetDirectoryName(path)));
+    }
+}
