@@ -65,7 +65,7 @@ namespace Dravario.DAQ.PhotonPix.Hardware
                 spi.SpiActriveCs = 0;
                 // Each SPI port gets its own slave select, the first port select 1, the next
                 // select 2, and so on.
-                spi.InitSpi(Single, Hz12000000, Low, Leading, (Ft4222SpiSlaveSelect)(1 + cs));
+                spi.InitSpi(Ft4222SpiMode.Single, Hz12000000, Low, Leading, (Ft4222SpiSlaveSelect)(1 + cs));
                 cs++;
             }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -118,8 +119,8 @@ namespace Dravario.FTDI.Native
 		internal static extern uint FT_GetDeviceInfo(
 			nint ftHandle, out UInt32 lpftDevice,
 			out UInt32 lpdwID,
-			[MarshalAs(UnmanagedType.LPStr)] sbyte[] pcSerialNumber,
-			[MarshalAs(UnmanagedType.LPStr)] sbyte[] pcDescription,
+			[MarshalAs(UnmanagedType.LPArray)] sbyte[] pcSerialNumber,
+			[MarshalAs(UnmanagedType.LPArray)] sbyte[] pcDescription,
 			nint pvDummy);
 
 		[DllImport(dll_)]
@@ -236,6 +237,38 @@ namespace Dravario.FTDI.Native
 			var stat = (FtStatus)status;
 
 			throw new Exception(stat.ToString());
+		}
+
+		/// <summary>
+		/// Builds the driver's device list and reads it, one entry per interface, in driver order.
+		/// </summary>
+		internal static unsafe List<FtDeviceInfo> EnumerateDevices()
+		{
+			ThrowIfFail(FT_CreateDeviceInfoList(out var count));
+			var nodes = new FtDeviceListInfoNode[count];
+			var result = new List<FtDeviceInfo>((int)count);
+			if (count == 0) return result;
+
+			fixed (FtDeviceListInfoNode* pNodes = nodes)
+			{
+				ThrowIfFail(FT_GetDeviceInfoList(pNodes, ref count));
+				for (int i = 0; i < count; i++)
+				{
+					FtDeviceListInfoNode* node = &pNodes[i];
+					result.Add(new FtDeviceInfo()
+					{
+						Index = i,
+						Flags = (FtDeviceInfoFlags)node->Flags,
+						DeviceType = (FtDeviceType)node->Type,
+						ID = node->ID,
+						LocId = node->LocId,
+						SerialNumber = Marshal.PtrToStringAnsi((nint)(&node->SerialNumber), 16).Split('\0')[0],
+						Description = Marshal.PtrToStringAnsi((nint)(&node->Description), 64).Split('\0')[0],
+						FtHandle = node->FtHandle,
+					});
+				}
+			}
+			return result;
 		}
 
 		internal static nint Open(int number)
