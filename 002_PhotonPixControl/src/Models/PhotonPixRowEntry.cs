@@ -6,7 +6,7 @@ using PhotonPixControl.Configuration;
 
 namespace PhotonPixControl.Models;
 
-public class PhotonPixRowEntry : ObservableObject
+public partial class PhotonPixRowEntry : ObservableObject
 {
     [ObservableProperty] public string _description;
 

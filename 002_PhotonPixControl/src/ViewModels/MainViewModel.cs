@@ -310,7 +310,8 @@ namespace PhotonPixControl.ViewModels
 				        // instead of staying half initialised.
 				        try
 				        {
-				            dev.PhotocathodeOn = cfg.PhotoCathode;
+				            if (!_config.IgnorePhotocathodeSettingFromConfig)
+				                dev.PhotocathodeOn = cfg.PhotoCathode;
 				            dev.HighVoltage = cfg.HighVoltage;
 				            dev.ZeroCross = cfg.ZeroCross;
 				            dev.Threshold = cfg.Threshold;

@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using PhotonPixControl.ViewModels;
 
 namespace PhotonPixControl.Views;
@@ -11,6 +12,10 @@ public partial class MainView : UserControl
     public MainView()
     {
         InitializeComponent();
+        // The table and the buttons take Enter for themselves, so it is caught on its way down to
+        // them; the text boxes keep theirs.
+        AddHandler(KeyDownEvent, (_, e) => { if (e.Key == Key.Enter && e.Source is not TextBox) OnKeyDown(e); },
+            RoutingStrategies.Tunnel);
     }
 
     /// <summary>
@@ -24,6 +29,7 @@ public partial class MainView : UserControl
         {
             // Call your action when Enter is pressed
             ((MainViewModel)DataContext).CloseActiveDetector();
+            e.Handled = true;
         }
         else 
             base.OnKeyDown(e);
