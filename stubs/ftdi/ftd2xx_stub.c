@@ -216,7 +216,7 @@ EXPORT uint32_t FT_CreateDeviceInfoList(uint32_t *count)
 			n->id = 0x0403601C;
 			n->location = b->location + (uint32_t)k;
 			snprintf(n->serial, sizeof(n->serial), "ST%04X%c", b->location, 'A' + k);
-			snprintf(n->description, sizeof(n->description), "%s %c", b->name, 'A' + k);
+			snprintf(n->description, sizeof(n->description), "%.47s %c", b->name, 'A' + k);
 			n->handle = h;
 		}
 	}
@@ -294,7 +294,7 @@ EXPORT uint32_t FT_GetDeviceInfo(struct stub_handle *h, uint32_t *type, uint32_t
 	*type = 10;
 	*id = 0x0403601C;
 	snprintf(serial, 16, "ST%04X%c", h->board->location, 'A' + h->interface);
-	snprintf(description, 64, "%s %c", h->board->name, 'A' + h->interface);
+	snprintf(description, 64, "%.47s %c", h->board->name, 'A' + h->interface);
 	stub_leave();
 	return FT_OK;
 }
