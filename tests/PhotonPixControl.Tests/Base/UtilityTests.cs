@@ -152,5 +152,20 @@ public class UtilityTests
 
         var path = AppDataPaths.ForApp("PhotonPixControl.Tests", "x.json");
         Assert.True(Directory.Exists(Path.GetDirectoryName(path)));
+
+        var seeded = new Random(1);
+        Assert.InRange(Enumerable.Range(0, 20000).Average(_ => seeded.NextExponential(4)), 0.24, 0.26);
+        Assert.InRange(Enumerable.Range(0, 20000).Average(_ => seeded.NextGaussian(5, 2)), 4.95, 5.05);
+    }
+
+    [Fact]
+    public void DynamicNativeLibraryFindsALibraryBesideTheProgram()
+    {
+        using var library = new DynamicNativeLibrary("Dravario.Base.Native.dll");
+        Assert.NotEqual(nint.Zero, library.LoadFunction("fs_chmod"));
+        Assert.ThrowsAny<Exception>(() => library.LoadFunction<Action>("no_such_export"));
+
+        var missing = Assert.Throws<DllNotFoundException>(() => new DynamicNativeLibrary("no-such-library"));
+        Assert.Contains("libno-such-library.so", missing.Message);
     }
 }
