@@ -7,6 +7,8 @@ namespace Dravario.FTDI.Devices;
 /// </summary>
 public class Ft4222Device : FtDevice
 {
+    private int uninitialized_;
+
     private Ft4222Device(nint handle, FtDeviceInfo info) : base(handle, info)
     {
     }
@@ -51,11 +53,13 @@ public class Ft4222Device : FtDevice
     public void WriteGpio(int port, bool value) => Ft4222NativeMethods.WriteGpio(Handle, port, value);
 
     /// <summary>
-    /// Never throws: a board that was unplugged still has its handle released.
+    /// Never throws: a board that was unplugged still has its handle released. Only the first call
+    /// uninitialises, while the handle is still open.
     /// </summary>
     protected override void Dispose(bool disposing)
     {
-        try { Ft4222NativeMethods.UnInitialize(Handle); } catch { }
+        if (Interlocked.Exchange(ref uninitialized_, 1) == 0)
+            try { Ft4222NativeMethods.UnInitialize(Handle); } catch { }
         try { base.Dispose(disposing); } catch { }
     }
 }

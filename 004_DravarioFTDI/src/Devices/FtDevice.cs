@@ -28,17 +28,10 @@ public class FtDevice : IDisposable
         Ftd2xxNativeMethods.Read(Handle, buffer, offset, count);
 
     /// <summary>
-    /// Sends the whole buffer, looping while the driver accepts only part of it.
+    /// One driver write: returns the count it took, fewer (0 included) when the write timeout passes.
     /// </summary>
-    public void Write(byte[] buffer, int offset, int count)
-    {
-        while (count > 0)
-        {
-            int written = Ftd2xxNativeMethods.WriteSome(Handle, buffer, offset, count);
-            offset += written;
-            count -= written;
-        }
-    }
+    public int Write(byte[] buffer, int offset, int count) =>
+        Ftd2xxNativeMethods.WriteSome(Handle, buffer, offset, count);
 
     protected virtual void Dispose(bool disposing)
     {
