@@ -185,7 +185,7 @@ static status_t scan(struct d7file *file, int recover)
 				break;
 			}
 			int32_t *head = (int32_t *)payload;
-			if (tag == 'D' && length >= 12)
+			if (tag == 'D' && length >= 12 && type_size(head[0]) != 0)
 				add_dataset(file, payload + 12, length - 12, head[0], head[1], head[2]);
 			else if (tag == 'T' && length >= 4 && 4 + (uint64_t)(uint32_t)head[0] <= length)
 				set_attribute(file, payload + 4, (uint32_t)head[0], payload + 4 + head[0], length - 4 - (uint32_t)head[0]);

@@ -2,6 +2,7 @@
 #define _GNU_SOURCE
 #include "status.h"
 
+#include <errno.h>
 #include <fcntl.h>
 #include <sys/stat.h>
 
@@ -30,7 +31,16 @@ EXPORT status_t fs_stat(const char *path, int *is_directory, int *is_symlink, in
 	return NULL;
 }
 
+/* Changes the entry itself, never what a link points to. A link on Linux has no mode of its own,
+ * so "not supported" for a link leaves nothing to do. */
 EXPORT status_t fs_chmod(const char *path, int mode)
 {
-	return chmod(path, (mode_t)mode) == 0 ? NULL : status_errno(path);
+	if (fchmodat(AT_FDCWD, path, (mode_t)mode, AT_SYMLINK_NOFOLLOW) == 0)
+		return NULL;
+	int error = errno;
+	struct stat st;
+	if (error == EOPNOTSUPP && lstat(path, &st) == 0 && S_ISLNK(st.st_mode))
+		return NULL;
+	errno = error;
+	return status_errno(path);
 }

@@ -25,11 +25,7 @@ enum {
 
 typedef void *status_t; /* NULL means success */
 
-#if defined(_WIN32)
-#define EXPORT __declspec(dllexport)
-#else
 #define EXPORT __attribute__((visibility("default")))
-#endif
 
 /* A block of two pointers (free function, data buffer) and the data: one code byte, a 4-byte
  * big-endian message length and the message. The free function frees all of it. */

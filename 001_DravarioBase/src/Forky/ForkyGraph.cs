@@ -83,6 +83,14 @@ namespace Dravario.Base.Forky
               }
               rv.Add(step);
             }
+            // Bots with no edge to another bot are not in the edge schedule: they go first.
+            var scheduled = vertSched.SelectMany(step => step).ToHashSet();
+            var lone = _collection.Where(o => !scheduled.Contains(o.Id)).ToList();
+            if (lone.Count > 0)
+            {
+              if (rv.Count == 0) rv.Add([]);
+              rv[0].AddRange(lone);
+            }
             return rv;
         }
 

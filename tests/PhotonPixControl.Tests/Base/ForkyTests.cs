@@ -34,6 +34,19 @@ public class ForkyTests
     }
 
     [Fact]
+    public async Task ALoneBotBetweenPlainVariablesRuns()
+    {
+        var bot = new IncrementBot();
+        var source = new ForkyVar<int>();
+        source.Link(bot.Input);
+        source.Value = 41;
+
+        await new ForkyGraph(bot).Execute();
+
+        Assert.Equal(42, bot.Output.Value);
+    }
+
+    [Fact]
     public void LoopIsDetectedAndNothingIsScheduled()
     {
         var a = new IncrementBot();

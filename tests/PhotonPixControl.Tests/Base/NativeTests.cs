@@ -74,6 +74,21 @@ public class NativeTests
     }
 
     [Fact]
+    public void ADatasetRecordWithAnUnknownTypeIsDamageLikeAnyOther()
+    {
+        var path = WriteSample(Directory.CreateTempSubdirectory().FullName);
+        var bytes = File.ReadAllBytes(path);
+        // the type id heads the "images" record: type, width and height, then the name
+        bytes[bytes.AsSpan().IndexOf("images"u8) - 12] = 99;
+        File.WriteAllBytes(path, bytes);
+
+        using var reader = new D7FileReader(path);
+
+        // recovered up to the damaged record, which precedes every append
+        Assert.Equal(new[] { "ints", "vectors" }, reader.Datasets.Keys.Order());
+    }
+
+    [Fact]
     public async Task D7OpenBotFeedsD7ReadBot()
     {
         var path = WriteSample(Directory.CreateTempSubdirectory().FullName);
@@ -185,5 +200,21 @@ public class NativeTests
         Filesystem.RemoveAll(dir);
         Assert.False(Directory.Exists(dir));
         Assert.ThrowsAny<Exception>(() => Filesystem.Stat(file));
+    }
+
+    [Fact]
+    public void RemoveAllLeavesWhatALinkInTheTreePointsTo()
+    {
+        var outside = Path.Combine(Directory.CreateTempSubdirectory().FullName, "kept.txt");
+        File.WriteAllText(outside, "");
+        Filesystem.Setmod(outside, 0x600);
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        File.CreateSymbolicLink(Path.Combine(dir, "link"), outside);
+        File.CreateSymbolicLink(Path.Combine(dir, "dangling"), Path.Combine(dir, "gone"));
+
+        Filesystem.RemoveAll(dir);
+
+        Assert.False(Directory.Exists(dir));
+        Assert.Equal(0x600, Filesystem.Stat(outside).Mode);
     }
 }
