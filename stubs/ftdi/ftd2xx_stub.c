@@ -8,7 +8,8 @@
  * board (calls on its handles fail; closing them still succeeds); creating it plugs a new one in.
  * The board's file containing the word "alarm" raises its alarm input (GPIO port 3). What reached
  * the board (its DAC codes and photocathode output) is written to "<board file>.state".
- * FT_Write and FT_Read loop the bytes back on an interface.
+ * FT_Write and FT_Read loop the bytes back on an interface; FT_Read waits up to the read timeout set
+ * by FT_SetTimeouts for the bytes asked for, then returns what there is.
  */
 #include "ftdi_stub.h"
 
@@ -18,6 +19,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/stat.h>
+#include <time.h>
 
 #define EXPORT __attribute__((visibility("default")))
 #define MAX_BOARDS 64
@@ -38,6 +40,7 @@ struct stub_handle {
 	int interface;
 	unsigned char *loop;
 	size_t loop_length;
+	uint32_t read_ms;
 	struct stub_handle *next;
 };
 
@@ -50,6 +53,7 @@ struct node {
 };
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
+static pthread_cond_t bytes_written = PTHREAD_COND_INITIALIZER;
 static struct board boards[MAX_BOARDS];
 static int board_count;
 static uint32_t next_location = 0x1011;
@@ -164,11 +168,6 @@ int stub_enter(struct stub_handle *h)
 void stub_leave(void)
 {
 	pthread_mutex_unlock(&lock);
-}
-
-int stub_interface(struct stub_handle *h)
-{
-	return h->interface;
 }
 
 void stub_set_dac(struct stub_handle *h, int code)
@@ -318,11 +317,12 @@ EXPORT uint32_t FT_Close(struct stub_handle *h)
 
 EXPORT uint32_t FT_SetTimeouts(struct stub_handle *h, uint32_t read_ms, uint32_t write_ms)
 {
-	(void)read_ms;
 	(void)write_ms;
 	uint32_t status = stub_enter(h);
-	if (status == FT_OK)
+	if (status == FT_OK) {
+		h->read_ms = read_ms;
 		stub_leave();
+	}
 	return status;
 }
 
@@ -335,6 +335,7 @@ EXPORT uint32_t FT_Write(struct stub_handle *h, const unsigned char *buffer, uin
 	memcpy(h->loop + h->loop_length, buffer, count);
 	h->loop_length += count;
 	*written = count;
+	pthread_cond_broadcast(&bytes_written);
 	stub_leave();
 	return FT_OK;
 }
@@ -344,6 +345,12 @@ EXPORT uint32_t FT_Read(struct stub_handle *h, unsigned char *buffer, uint32_t c
 	uint32_t status = stub_enter(h);
 	if (status != FT_OK)
 		return status;
+	struct timespec end;
+	clock_gettime(CLOCK_REALTIME, &end);
+	end.tv_sec += h->read_ms / 1000 + (end.tv_nsec + h->read_ms % 1000 * 1000000L) / 1000000000L;
+	end.tv_nsec = (end.tv_nsec + h->read_ms % 1000 * 1000000L) % 1000000000L;
+	while (h->loop_length < count && pthread_cond_timedwait(&bytes_written, &lock, &end) == 0)
+		;
 	size_t n = count < h->loop_length ? count : h->loop_length;
 	memcpy(buffer, h->loop, n);
 	memmove(h->loop, h->loop + n, h->loop_length - n);

@@ -25,8 +25,6 @@ struct stub_handle;
 STUB_SHARED int stub_enter(struct stub_handle *h);
 STUB_SHARED void stub_leave(void);
 
-/* With the lock held: the interface letter index (0 = A) of the handle. */
-STUB_SHARED int stub_interface(struct stub_handle *h);
 /* With the lock held: a decoded DAC code written through interface A, B or C; a GPIO write. */
 STUB_SHARED void stub_set_dac(struct stub_handle *h, int code);
 STUB_SHARED void stub_set_gpio(struct stub_handle *h, int port, int value);
