@@ -1,29 +1,36 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using Dravario.Base.Utils;
 using Dravario.Proto.DAQ.PhotonPixV1;
 using Dravario.UI.Controls;
+using Google.Protobuf;
 using Grpc.Core;
+using Grpc.Net.Client;
 using PhotonPixControl.Configuration;
 using PhotonPixControl.Models;
 using PhotonPixControl.ViewModels;
 using PhotonPixControl.Views;
 using PhotonPixControl.Tests.Ftdi;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
 namespace PhotonPixControl.Tests.App;
 
 /// <summary>
-/// The program's jobs through the real App, its view model, window and remote service, over the
-/// FTDI stand-in's boards.
+/// The program's jobs through the real App on its desktop path: its view model, its window and its
+/// remote endpoint, over the FTDI stand-in's boards.
 /// </summary>
 [Collection("FTDI stand-in")]
+[TestCaseOrderer("PhotonPixControl.Tests.App.ExitLastOrderer", "PhotonPixControl.Tests")]
 public class AppTests
 {
     private const string Left = "PhotonPix B431-A234";
@@ -48,6 +55,17 @@ public class AppTests
         Assert.True(condition(), "timed out");
     }
 
+    /// <summary>
+    /// Runs the UI thread until the task has ended, for a test that cannot await.
+    /// </summary>
+    private static void RunUntilDone(Task task)
+    {
+        var frame = new DispatcherFrame();
+        task.ContinueWith(_ => frame.Continue = false, TaskScheduler.FromCurrentSynchronizationContext());
+        Dispatcher.UIThread.PushFrame(frame);
+        task.GetAwaiter().GetResult();
+    }
+
     private static bool Sorted => Vm.Detectors.Select(d => d.Description)
         .SequenceEqual(Vm.Detectors.Select(d => d.Description).Order(StringComparer.Ordinal));
 
@@ -65,23 +83,31 @@ public class AppTests
         return boards;
     }
 
-    private static readonly List<Window> Windows = [];
+    private static IClassicDesktopStyleApplicationLifetime Desktop =>
+        (IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
 
     /// <summary>
-    /// The window as App creates it. Windows of earlier tests are closed and let go of the view
-    /// model first, so that their tables no longer drive its selection.
+    /// The window that App created, shown as the lifetime's Start shows it.
     /// </summary>
-    private static MainWindow OpenWindow()
+    private static MainWindow AppWindow()
     {
-        foreach (var old in Windows)
-        {
-            old.Close();
-            old.DataContext = null;
-        }
-        var window = new MainWindow { DataContext = Vm };
-        Windows.Add(window);
+        var window = (MainWindow)Desktop.MainWindow!;
         window.Show();
         return window;
+    }
+
+    private static readonly Method<PhotonPixRemoteSettings, PhotonPixRemoteSettings> SyncMethod = new(
+        MethodType.Unary, PhotonPixRemote.Descriptor.FullName, "Sync",
+        Marshallers.Create(m => m.ToByteArray(), PhotonPixRemoteSettings.Parser.ParseFrom),
+        Marshallers.Create(m => m.ToByteArray(), PhotonPixRemoteSettings.Parser.ParseFrom));
+
+    /// <summary>
+    /// PhotonPixRemote.Sync as a remote client calls it, on the configured endpoint.
+    /// </summary>
+    private static async Task<PhotonPixRemoteSettings> Sync(PhotonPixRemoteSettings request)
+    {
+        using var channel = GrpcChannel.ForAddress($"http://{Config.remoteBind}:{Config.remotePort}");
+        return await channel.CreateCallInvoker().AsyncUnaryCall(SyncMethod, null, new CallOptions(), request);
     }
 
     private static void Click(Window window, Control control)
@@ -112,7 +138,7 @@ public class AppTests
     [AvaloniaFact]
     public void WindowOpensWithHeaderControlsSettingsAndTable()
     {
-        var window = OpenWindow();
+        var window = AppWindow();
 
         Assert.NotNull(window.GetLogicalDescendants().OfType<Image>().Single().Source);
         var texts = window.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
@@ -190,7 +216,7 @@ public class AppTests
     public async Task EditingTheSelectedDetectorWritesTheBoard()
     {
         var boards = await Plug(Left);
-        var window = OpenWindow();
+        var window = AppWindow();
         await Pump(() => Row("B431-A234")!.Threshold == 1700);
         window.GetLogicalDescendants().OfType<DataGrid>().Single().SelectedItem = Row("B431-A234");
         Assert.True(Vm.IsOpen);
@@ -226,7 +252,7 @@ public class AppTests
     public async Task EnterOutsideTheTextBoxesClosesTheDetector()
     {
         await Plug(Left, Other);
-        var window = OpenWindow();
+        var window = AppWindow();
         var grid = window.GetLogicalDescendants().OfType<DataGrid>().Single();
         grid.SelectedItem = Row("A999-A999");
         await Pump(() => Row("A999-A999")!.Active);
@@ -244,7 +270,7 @@ public class AppTests
     public async Task AllPhotocathodesSwitchesEveryBoard()
     {
         var boards = await Plug(Left, Other);
-        var window = OpenWindow();
+        var window = AppWindow();
         var button = window.GetLogicalDescendants().OfType<ToggleButton>()
             .Single(b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "All Photocathodes"));
         await Pump(() => button.IsEnabled);
@@ -262,7 +288,7 @@ public class AppTests
     public async Task MasterAlarmShowsTheBoardsAlarmsAndCannotBeClicked()
     {
         var boards = await Plug(Left, Other);
-        var window = OpenWindow();
+        var window = AppWindow();
         var alarm = window.GetLogicalDescendants().OfType<NonClickableToggleButton>().Single();
         await Pump(() => !Vm.MasterAlarm && alarm.IsEnabled);
         Click(window, alarm);
@@ -276,16 +302,18 @@ public class AppTests
         Assert.True(alarm.IsChecked);
     }
 
+    /// <summary>
+    /// Runs last (see ExitLastOrderer) and does not await: the lifetime's shutdown also ends the
+    /// headless dispatcher, so nothing can resume on it afterwards.
+    /// </summary>
     [AvaloniaFact]
-    public async Task ExitWritesTheLiveValuesToStateJson()
+    public void ExitWritesTheLiveValuesToStateJson()
     {
-        await Plug(Left);
+        RunUntilDone(Plug(Left));
         Vm.ApplyToDetector(Row("B431-A234")!, null, 321, 1234, null, "saved");
-        await Pump(() => Row("B431-A234")!.Threshold == 1234);
+        RunUntilDone(Pump(() => Row("B431-A234")!.Threshold == 1234));
 
-        // what the desktop lifetime's Exit calls
-        typeof(PhotonPixControl.App).GetMethod("OnExit", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-            .Invoke(Avalonia.Application.Current, [null, null]);
+        Desktop.Shutdown();
 
         var restarted = new PhotonPixControlConfiguration();
         JsonSettingsStore.OverlayFromFile(TestAppBuilder.StatePath, restarted);
@@ -298,9 +326,8 @@ public class AppTests
     public async Task RemoteSyncReturnsASnapshotAndAppliesSettings()
     {
         var boards = await Plug(Left, Other);
-        var service = new PhotonPixRemoteService();
 
-        var snapshot = await service.Sync(new PhotonPixRemoteSettings(), null!);
+        var snapshot = await Sync(new PhotonPixRemoteSettings());
         Assert.Equal(new[] { "A999-A999", "B431-A234" }, snapshot.Detectors.Keys.Order());
         Assert.Equal(1000u, snapshot.Detectors["B431-A234"].HighVoltageLimit);
         Assert.Equal(1700u, snapshot.Detectors["B431-A234"].Threshold);
@@ -308,12 +335,12 @@ public class AppTests
 
         var request = new PhotonPixRemoteSettings { AllPhotocathodesOn = true };
         request.Detectors["A999-A999"] = new PhotonPixDetectorSettings { HighVoltage = 300, Threshold = 1234, Label = "right" };
-        await service.Sync(request, null!);
+        await Sync(request);
 
         Assert.Equal("right", Row("A999-A999")!.Label);
         Assert.Equal((1234, 1), (boards.State(Other)["threshold"], boards.State(Left)["photocathode"]));
         await Pump(() => boards.State(Other)["high_voltage"] == 300);
-        var after = await service.Sync(new PhotonPixRemoteSettings(), null!);
+        var after = await Sync(new PhotonPixRemoteSettings());
         Assert.Equal((300u, true), (after.Detectors["A999-A999"].HighVoltage, after.MasterPhotocathodesOn));
     }
 
@@ -321,14 +348,13 @@ public class AppTests
     public async Task RemoteSyncRefusesABadRequestWhole()
     {
         var boards = await Plug(Left, Other);
-        var service = new PhotonPixRemoteService();
 
         async Task Refused(string detector, PhotonPixDetectorSettings settings, string message)
         {
             var request = new PhotonPixRemoteSettings();
             request.Detectors["A999-A999"] = new PhotonPixDetectorSettings { Threshold = 7 };
             request.Detectors[detector] = settings;
-            var error = await Assert.ThrowsAsync<RpcException>(() => service.Sync(request, null!));
+            var error = await Assert.ThrowsAsync<RpcException>(() => Sync(request));
             Assert.Equal(StatusCode.InvalidArgument, error.StatusCode);
             Assert.Contains(message, error.Status.Detail);
         }
@@ -353,4 +379,13 @@ public class AppTests
             Config.Detectors.RemoveAll(d => d.Description == "Run-Sim");
         }
     }
+}
+
+/// <summary>
+/// Puts ExitWritesTheLiveValuesToStateJson after the other tests of its class.
+/// </summary>
+public class ExitLastOrderer : ITestCaseOrderer
+{
+    public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase =>
+        testCases.OrderBy(t => t.TestMethod.Method.Name == nameof(AppTests.ExitWritesTheLiveValuesToStateJson));
 }

@@ -1,4 +1,6 @@
+using System.Runtime.CompilerServices;
 using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using PhotonPixControl.Tests.Ftdi;
 
@@ -16,11 +18,16 @@ public static class TestAppBuilder
 {
     public static string ConfigHome { get; } = Directory.CreateTempSubdirectory("config").FullName;
 
+    /// <summary>
+    /// Set before any test runs, so that no test reads or writes the real ~/.config.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void UseATemporarySettingsFolder() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
+
     public static string StatePath => Path.Combine(ConfigHome, "Dravario", "PhotonPixControl", "state.json");
 
     public static AppBuilder BuildAvaloniaApp()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
         const string detectors = """
             [
               { "Description": "B431-A234", "HighVoltage": 1000, "ZeroCross": 1500, "Threshold": 1700, "PhotoCathode": true, "Label": "left" },
@@ -37,6 +44,20 @@ public static class TestAppBuilder
         File.WriteAllText(StatePath, $$"""{ "Detectors": {{detectors.Replace("900, \"Label\": \"spare\"", "900, \"Label\": \"from state\"")}} }""");
         new StubBoards();
 
-        return AppBuilder.Configure<PhotonPixControl.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        return AppBuilder.Configure<DesktopApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
+}
+
+/// <summary>
+/// The App with the desktop lifetime that Program.Main gives it, so that App creates its window and
+/// starts the remote endpoint. The lifetime is set before App registers its services, after which
+/// Avalonia refuses it; the headless session runs the dispatcher in place of the lifetime's Start.
+/// </summary>
+public class DesktopApp : PhotonPixControl.App
+{
+    public override void RegisterServices()
+    {
+        ApplicationLifetime = new ClassicDesktopStyleApplicationLifetime();
+        base.RegisterServices();
     }
 }

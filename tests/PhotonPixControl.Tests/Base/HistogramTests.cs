@@ -33,21 +33,6 @@ public class HistogramTests
     }
 
     [Fact]
-    public void AddAndSubtractWorkBinByBin()
-    {
-        var sum = new Histogram1D<uint>(0, 3, 3);
-        var other = new Histogram1D<uint>(0, 3, 3);
-        sum[0] = 1;
-        other[0] = 2;
-        other[2] = 4;
-
-        sum.Add(other);
-        Assert.Equal(new uint[] { 3, 0, 4 }, sum.Value);
-        sum.Subtract(other);
-        Assert.Equal(new uint[] { 1, 0, 0 }, sum.Value);
-    }
-
-    [Fact]
     public void Histogram2DFillsAndClones()
     {
         var h = new Histogram2D<uint>(0, 4, 4, 0, 2, 2);

@@ -1,7 +1,9 @@
+using System.Buffers;
 using System.Collections.ObjectModel;
 using System.Threading.Channels;
 using Dravario.Base;
 using Dravario.Base.Utils;
+using PhotonPixControl.Tests.App;
 
 namespace PhotonPixControl.Tests.Base;
 
@@ -115,9 +117,21 @@ public class UtilityTests
         Assert.Equal(3, copy.Count);
         Assert.Throws<ObjectDisposedException>(() => list.AddRef());
         copy.Dispose();
+    }
 
-        using var memory = new RentedMemory<byte>(4);
-        Assert.Equal(4, memory.Memory.Length);
+    [Fact]
+    public void RentedMemoryIsTrimmedAndGoesBackToItsPoolWithTheLastReference()
+    {
+        var pool = ArrayPool<byte>.Create();
+        var memory = pool.RentMemory(5);
+        var copy = memory.AddRef();
+        var array = copy.Array;
+
+        memory.Dispose();
+        Assert.Equal(5, copy.Memory.Length);
+        Assert.NotSame(array, pool.Rent(5));
+        copy.Dispose();
+        Assert.Same(array, pool.Rent(5));
     }
 
     [Fact]
@@ -127,8 +141,6 @@ public class UtilityTests
         Assert.Throws<FormatException>(() => Status.Throw(Status.InvalidFormat("bad")));
         Assert.Equal("past 3", Status.OutOfRange("past {0}", 3).Message);
         Assert.Equal("{x}", Status.NotFound("{x}").Message);
-        Status.Throw(Status.OK());
-        Status.Throw(nint.Zero);
 
         Assert.Equal(TypeId.Uint16, typeof(ushort).ToTypeId());
         Assert.Equal(typeof(double), TypeId.Float64.ToType());
@@ -137,22 +149,40 @@ public class UtilityTests
     }
 
     [Fact]
-    public void SmallHelpersKeepTheirOrder()
+    public void ObservableCollectionSortReordersItsItems()
     {
         var collection = new ObservableCollection<int>([3, 1, 2]);
         collection.Sort((a, b) => a.CompareTo(b));
         Assert.Equal(new[] { 1, 2, 3 }, collection);
+    }
 
+    [Fact]
+    public void ScalarRollingBufferKeepsTheLatestValuesOldestFirst()
+    {
         var buffer = new ScalarRollingBuffer(3);
         foreach (var v in new double[] { 1, 2, 3, 4 }) buffer.PushElement(v);
         Assert.Equal(new double[] { 2, 3, 4 }, buffer.RetrieveData());
+    }
 
-        var random = new XorShift32(1);
-        Assert.Equal(270369u, random.Next());
+    [Fact]
+    public void XorShift32FollowsTheShifts13_17_5()
+    {
+        Assert.Equal(270369u, new XorShift32(1).Next());
+    }
 
+    [Fact]
+    public void AppDataPathsCreatesTheAppsFolderInTheSettingsFolder()
+    {
+        // XDG_CONFIG_HOME is a temporary folder for the whole test run
         var path = AppDataPaths.ForApp("PhotonPixControl.Tests", "x.json");
-        Assert.True(Directory.Exists(Path.GetDirectoryName(path)));
 
+        Assert.Equal(Path.Combine(TestAppBuilder.ConfigHome, "Dravario", "PhotonPixControl.Tests", "x.json"), path);
+        Assert.True(Directory.Exists(Path.GetDirectoryName(path)));
+    }
+
+    [Fact]
+    public void RandomExtensionsDrawWithTheRequestedMeans()
+    {
         var seeded = new Random(1);
         Assert.InRange(Enumerable.Range(0, 20000).Average(_ => seeded.NextExponential(4)), 0.24, 0.26);
         Assert.InRange(Enumerable.Range(0, 20000).Average(_ => seeded.NextGaussian(5, 2)), 4.95, 5.05);

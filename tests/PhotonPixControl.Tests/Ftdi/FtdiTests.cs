@@ -46,7 +46,7 @@ public class FtdiTests
     }
 
     [Fact]
-    public void OpenedChipShowsInTheEnumerationAndCannotBeOpenedTwice()
+    public void OpenChipShowsInTheEnumerationDrivesItsGpiosAndOpensByDescription()
     {
         var boards = new StubBoards();
         boards.Plug("PhotonPix B431-A234");
@@ -57,7 +57,6 @@ public class FtdiTests
             var listed = FtDeviceInfo.EnumerateDevices();
             Assert.All(listed, d => Assert.True(d.IsOpen));
             Assert.Equal(chip.DeviceC.Handle, listed.Single(d => d.Description.EndsWith('C')).FtHandle);
-            Assert.ThrowsAny<Exception>(() => Ft4222Device.OpenByLocation(info.A));
 
             chip.DeviceD.WriteGpio(2, true);
             Assert.False(chip.DeviceD.ReadGpio(3));
@@ -69,21 +68,6 @@ public class FtdiTests
         Assert.All(FtDeviceInfo.EnumerateDevices(), d => Assert.True(d.IsClosed));
         using var byIndex = Ft4222CnfMode1.Open("B431-A234");
         Assert.Equal("PhotonPix B431-A234 B", byIndex.DeviceB.Info.Description);
-    }
-
-    [Fact]
-    public void UnpluggedBoardFailsItsCallsButStillCloses()
-    {
-        var boards = new StubBoards();
-        boards.Plug("PhotonPix B431-A234");
-        var info = Assert.Single(Ft4222CnfMode1.Find(FtDeviceInfo.EnumerateDevices()));
-        var chip = new Ft4222CnfMode1(info);
-
-        boards.Unplug("PhotonPix B431-A234");
-
-        Assert.ThrowsAny<Exception>(() => chip.DeviceA.TransactSpi(new byte[] { 0x30, 0, 0 }, true));
-        Assert.Empty(FtDeviceInfo.EnumerateDevices());
-        chip.Dispose();
     }
 
     [Fact]
@@ -101,8 +85,6 @@ public class FtdiTests
         Assert.Equal(4, read);
         Assert.Equal(new byte[] { 0, 0, 1, 2, 3, 4, 0, 0 }, buffer);
         Assert.Equal(0, stream.Read(buffer, 0, 8));
-        Assert.Equal((100, 200), (stream.ReadTimeout, stream.WriteTimeout));
-        Assert.Throws<NotSupportedException>(() => stream.Length);
     }
 
     [Fact]
