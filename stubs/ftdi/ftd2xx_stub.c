@@ -347,8 +347,9 @@ EXPORT uint32_t FT_Read(struct stub_handle *h, unsigned char *buffer, uint32_t c
 		return status;
 	struct timespec end;
 	clock_gettime(CLOCK_REALTIME, &end);
-	end.tv_sec += h->read_ms / 1000 + (end.tv_nsec + h->read_ms % 1000 * 1000000L) / 1000000000L;
-	end.tv_nsec = (end.tv_nsec + h->read_ms % 1000 * 1000000L) % 1000000000L;
+	long ns = end.tv_nsec + h->read_ms % 1000 * 1000000L;
+	end.tv_sec += h->read_ms / 1000 + ns / 1000000000L;
+	end.tv_nsec = ns % 1000000000L;
 	while (h->loop_length < count && pthread_cond_timedwait(&bytes_written, &lock, &end) == 0)
 		;
 	size_t n = count < h->loop_length ? count : h->loop_length;
