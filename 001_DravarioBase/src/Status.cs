@@ -39,8 +39,7 @@ namespace Dravario.Base
         }
 
         /// <summary>
-        /// Maps each non-OK code to an exception type; ResourceExhausted has no branch, so it
-        /// returns without throwing.
+        /// Maps each non-OK code to an exception type.
         /// </summary>
         public static void Throw(Status status)
         {
@@ -65,6 +64,9 @@ namespace Dravario.Base
                 throw new Exception(status.Message);
 
             if (status.IsAlreadyExists)
+                throw new Exception(status.Message);
+
+            if (status.IsResourceExhausted)
                 throw new Exception(status.Message);
 
             if (status.IsUnimplemented)

@@ -46,16 +46,16 @@ public class StartStopMergeCorrelator : IMergeCorrelator
 
         lock (_lock)
         {
-            while (eventPosition_A < size_A &&
-                    eventPosition_B < size_B)
+            // Stops after the last start are still read, so the first of them pairs with it.
+            while (eventPosition_B < size_B)
             {
-                if (channelA[eventPosition_A] < minStartTag)
+                if (eventPosition_A < size_A && channelA[eventPosition_A] < minStartTag)
                 {
                     eventPosition_A += 1;
                 }
                 else
                 {
-                    if (channelA[eventPosition_A] > maxStartTag)
+                    if (eventPosition_A < size_A && channelA[eventPosition_A] > maxStartTag)
                         break;
 
                     // B is checked against maxStartTag too, so a stop past the window ends
@@ -64,7 +64,7 @@ public class StartStopMergeCorrelator : IMergeCorrelator
                         break;
 
                     // On equal tags the A event is taken first.
-                    if (channelA[eventPosition_A] <= channelB[eventPosition_B])
+                    if (eventPosition_A < size_A && channelA[eventPosition_A] <= channelB[eventPosition_B])
                     {
                         // A start that follows a stop, with no start in between, is paired with
                         // that earlier stop (B[j-1] - A[i]). This gives a negative time difference

@@ -41,7 +41,10 @@ public class StartStopSortingCorrelator : IMergeCorrelator
         // even four events in each chunk (two starts, two stops) results in a different histogram behavior
         // it is better to first assemble a timestamp-sorted list, and then histogram its differences
 
-        var sum = new SortedList<ulong, int>(channelA.Count + channelB.Count);
+        // The comparer never reports two tags equal, so events with the same tag, in either
+        // channel, are all kept side by side.
+        var sum = new SortedList<ulong, int>(channelA.Count + channelB.Count,
+            Comparer<ulong>.Create((x, y) => x < y ? -1 : 1));
 
         // channel_A=1
         for (int i = 0; i < channelA.Count; ++i)
@@ -50,8 +53,6 @@ public class StartStopSortingCorrelator : IMergeCorrelator
                 continue;
             if (channelA[i] > maxStartTag)
                 break;
-            // SortedList.Add throws ArgumentException on a duplicate key. That includes A and B
-            // events with an identical tag, or a repeated tag within one channel.
             sum.Add(channelA[i], 1);
         }
 

@@ -62,9 +62,10 @@ public sealed class TimeSlicedHistogramAccumulator
             // Resetting to MaxValue makes the next PushUnit re-establish the boundary instead of
             // committing.
             _currentChunkStartMs = UInt64.MaxValue;
-            // Stored snapshots are dropped without subtracting them from _rolling, so their counts
-            // stay in the rolling histogram.
-            _chunks.Clear();
+            // Stored snapshots are dropped and subtracted from _rolling, so the watermark sum starts
+            // again from the new chunk size.
+            while (_chunks.Count > 0)
+                _rolling.Subtract(_chunks.Pop().Item2);
         }
     }
 
@@ -77,8 +78,8 @@ public sealed class TimeSlicedHistogramAccumulator
             // If disabling watermark, drop the stored chunks immediately.
             if (WindowMs == 0)
             {
-                // As with SetChunkMs, the dropped snapshots stay counted in _rolling and will
-                // never expire.
+                // The dropped snapshots stay counted in _rolling, which from now on sums all
+                // chunks.
                 _chunks.Clear();
                 return;
             }

@@ -34,8 +34,18 @@ public class D7FileReader : IDisposable
 		// The info block is owned natively and is freed once parsed into managed dictionaries.
 		NativeMethods.D7Info(_handle, out nint info_p);
 
-		Utils.ParseInfoAttributes(info_p, ref _attributes);
-		Utils.ParseInfoDatasets(info_p, ref _datasets);
+		// A parse failure frees the info block and closes the file before it is passed on.
+		try
+		{
+			Utils.ParseInfoAttributes(info_p, ref _attributes);
+			Utils.ParseInfoDatasets(info_p, ref _datasets);
+		}
+		catch
+		{
+			NativeMethods.D7FreeInfo(info_p);
+			Dispose();
+			throw;
+		}
 
 		NativeMethods.D7FreeInfo(info_p);
 	}

@@ -92,9 +92,9 @@ internal static class Utils
 			var name = new string(attrName);
 			var value = new string(attrValue);
 			attrs[name] = value;
-			// Advancing by string length assumes one byte per character in the native text.
-			attrName = attrName + name.Length + 1;
-			attrValue = attrValue + value.Length + 1;
+			// The native text is UTF-8, so the pointers advance by its byte length, not by characters.
+			attrName = attrName + MemoryMarshal.CreateReadOnlySpanFromNullTerminated((byte*)attrName).Length + 1;
+			attrValue = attrValue + MemoryMarshal.CreateReadOnlySpanFromNullTerminated((byte*)attrValue).Length + 1;
 		}
 	}
 
@@ -110,7 +110,7 @@ internal static class Utils
 		for (int i = 0; i < count; ++i)
 		{
 			var name = new string(dsName);
-			dsName = dsName + name.Length + 1;
+			dsName = dsName + MemoryMarshal.CreateReadOnlySpanFromNullTerminated((byte*)dsName).Length + 1;
 
 			DatasetInfo dataset = new()
 			{

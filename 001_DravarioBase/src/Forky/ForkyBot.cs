@@ -72,7 +72,11 @@ namespace Dravario.Base.Forky
       var rvFields = new List<IForkyRef>();
       var rvDeps = new List<IForkyNode>();
 
-      var fields = type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+      var fields = type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).ToList();
+      // Private fields of the bot classes between this type and ForkyBot are not inherited, so
+      // they are added from each of them.
+      for (var t = type.BaseType; t != null && t != typeof(ForkyBot); t = t.BaseType)
+        fields.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.IsPrivate));
       foreach (var field in fields)
       {
         var fieldType = field.FieldType;

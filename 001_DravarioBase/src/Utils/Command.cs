@@ -74,7 +74,7 @@ namespace Dravario.Base.Utils
                     env[kv.Key] = kv.Value;
             }
 
-            var process = new Process() { StartInfo = si };
+            using var process = new Process() { StartInfo = si };
             
             var sbOut = new StringBuilder();
             process.OutputDataReceived += (object o, DataReceivedEventArgs e) => { if (e.Data != null) sbOut.AppendLine(e.Data); };
@@ -84,6 +84,8 @@ namespace Dravario.Base.Utils
 
             if (process.Start())
             {
+                // Nothing is written to the child, so its input ends at once.
+                process.StandardInput.Close();
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
                 // Waits for the exit and for the end of both redirected streams.

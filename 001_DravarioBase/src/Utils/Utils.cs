@@ -350,9 +350,12 @@ namespace Dravario.Base.Utils
 
             for (int i = 0; i < sortableList.Count; i++)
             {
-                // Positions before i already hold their final items. Move raises move
-                // notifications rather than a reset. IndexOf makes the whole sort quadratic.
-                collection.Move(collection.IndexOf(sortableList[i]), i);
+                // Positions before i already hold their final items, so the search starts at i and
+                // an equal item already placed is not taken again. Move raises move notifications
+                // rather than a reset. The search makes the whole sort quadratic.
+                int j = i;
+                while (!EqualityComparer<T>.Default.Equals(collection[j], sortableList[i])) j++;
+                collection.Move(j, i);
             }
         }
     }

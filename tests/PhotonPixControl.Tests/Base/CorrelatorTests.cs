@@ -16,6 +16,11 @@ public class CorrelatorTests
         correlator.CorrelateChunk(new ulong[] { 100, 200, 300 }, new ulong[] { 105, 203 });
 
         Assert.Equal(new[] { 13, 15 }, FilledBins(correlator.Histogram));
+
+        // a stop after the last start
+        correlator.Clear();
+        correlator.CorrelateChunk(new ulong[] { 100 }, new ulong[] { 104 });
+        Assert.Equal(new[] { 14 }, FilledBins(correlator.Histogram));
     }
 
     [Fact]
@@ -29,7 +34,9 @@ public class CorrelatorTests
 
         correlator.Clear();
         Assert.Empty(FilledBins(correlator.Histogram));
-        Assert.Throws<ArgumentException>(() => correlator.CorrelateChunk(new ulong[] { 100 }, new ulong[] { 100 }));
+        // a start and a stop with the same tag, and a tag repeated in one channel
+        correlator.CorrelateChunk(new ulong[] { 100, 100 }, new ulong[] { 100 });
+        Assert.Equal(new[] { 10 }, FilledBins(correlator.Histogram));
     }
 
     [Fact]
@@ -103,6 +110,10 @@ public class CorrelatorTests
         accumulator.CopyTo(copy);
         Assert.Equal(rolling.Value, copy);
         Assert.Throws<ArgumentException>(() => accumulator.CopyTo(new uint[9]));
+
+        // a new chunk size drops the window's snapshots from the rolling sum too
+        accumulator.SetChunkMs(200);
+        Assert.Empty(FilledBins(rolling));
     }
 
     [Fact]

@@ -16,6 +16,14 @@ public class ForkyTests
         }
     }
 
+    private class PrivateFieldsBot : ForkyBot
+    {
+        private readonly ForkyRef<int> _input = new();
+        private readonly ForkyVar<int> _output = new();
+    }
+
+    private class DerivedBot : PrivateFieldsBot { }
+
     [Fact]
     public async Task ChainOfBotsRunsInOrder()
     {
@@ -31,6 +39,10 @@ public class ForkyTests
 
         Assert.Equal(12, second.Output.Value);
         Assert.Equal(new[] { first.Id, second.Id, 0ul }, graph.ExecutionLog.ToArray());
+
+        // the private inputs and outputs of a base bot class count too
+        var derived = new DerivedBot();
+        Assert.Equal((1, 1), (derived.Inputs.Count, derived.Outputs.Count));
     }
 
     [Fact]

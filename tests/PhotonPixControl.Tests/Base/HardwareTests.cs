@@ -106,5 +106,9 @@ public class HardwareTests
         axi.Write(new AddressData(0x10C, 3));
         Assert.Equal(3u, range[^1]);
         Assert.Throws<ArgumentOutOfRangeException>(() => range[2..6]);
+
+        axi.Writes.Clear();
+        range[2..2] = new uint[] { 5 };
+        Assert.Empty(axi.Writes);
     }
 }

@@ -23,7 +23,7 @@ public class NativeTests
         writer.Append("vectors", new float[] { 1, 2, 3, 4, 5, 6 });
         writer.Append("images", new ushort[] { 1, 2, 3, 4 });
         writer.SetAttribute("gain", "1");
-        writer.SetAttribute("gain", "2");
+        writer.SetAttribute("gain", "2 µV");
         writer.SetAttribute("name", "run");
         Assert.Equal(5, writer.Datasets["ints"].Items);
         return path;
@@ -42,7 +42,7 @@ public class NativeTests
         Assert.Equal(new long[] { 2, 3 }, reader.Datasets["vectors"].Dims);
         Assert.Equal(new long[] { 1, 2, 2 }, reader.Datasets["images"].Dims);
         Assert.Equal(typeof(ushort), reader.Datasets["images"].Type);
-        Assert.Equal(new Dictionary<string, string> { ["gain"] = "2", ["name"] = "run" }, reader.Attributes);
+        Assert.Equal(new Dictionary<string, string> { ["gain"] = "2 µV", ["name"] = "run" }, reader.Attributes);
         Assert.Throws<ArgumentOutOfRangeException>(() => reader.Read("ints", 4, 2));
     }
 
@@ -111,7 +111,7 @@ public class NativeTests
         await new ForkyGraph(read, open).Execute();
 
         Assert.Equal(new[] { 4, 5 }, read.Data.Value.ToArray());
-        Assert.Equal("2", open.D7Attributes["gain"]);
+        Assert.Equal("2 µV", open.D7Attributes["gain"]);
     }
 
     [Fact]

@@ -17,6 +17,11 @@ public class UtilityTests
         Assert.Equal("a\nb\n", result.StdOut);
         Assert.Equal("oops\n", result.StdErr);
         Assert.Equal(3, result.ExitCode);
+
+        // a program that reads its input to the end gets an empty one
+        var counting = Command.RunAsync("sh", "-c", "wc -c");
+        Assert.True(counting.Wait(10000));
+        Assert.Equal("0", counting.Result.StdOut.Trim());
     }
 
     [Fact]
@@ -139,6 +144,7 @@ public class UtilityTests
     {
         Assert.Throws<ArgumentOutOfRangeException>(() => Status.Throw(Status.OutOfRange("past {0}", 3)));
         Assert.Throws<FormatException>(() => Status.Throw(Status.InvalidFormat("bad")));
+        Assert.ThrowsAny<Exception>(() => Status.Throw(Status.ResourceExhausted("full")));
         Assert.Equal("past 3", Status.OutOfRange("past {0}", 3).Message);
         Assert.Equal("{x}", Status.NotFound("{x}").Message);
 
@@ -154,6 +160,10 @@ public class UtilityTests
         var collection = new ObservableCollection<int>([3, 1, 2]);
         collection.Sort((a, b) => a.CompareTo(b));
         Assert.Equal(new[] { 1, 2, 3 }, collection);
+
+        collection = new ObservableCollection<int>([2, 1, 2, 1]);
+        collection.Sort((a, b) => a.CompareTo(b));
+        Assert.Equal(new[] { 1, 1, 2, 2 }, collection);
     }
 
     [Fact]

@@ -80,8 +80,8 @@ public class AxiLiteRange(IAxiLite axiLite, uint baseAddress, int length)
         // The message holds as many writes as the longer of the slice and the values. Whichever
         // side is shorter wraps around, so one value written to a slice of 4 fills all 4
         // registers. With 6 values over 2 registers, each register is written three times in
-        // order.
-        var messageLength = Math.Max(sliceLength, values.Count);
+        // order. An empty slice writes nothing.
+        var messageLength = sliceLength == 0 ? 0 : Math.Max(sliceLength, values.Count);
         using var list = new AddressDataList(messageLength);
 
         for (int i = 0, gi = 0, li = 0; i < messageLength; i++)
