@@ -114,13 +114,14 @@ public class App : Application
     {
         try
         {
-            // The live detector state is copied into the configuration before saving, and any
-            // failure is ignored so shutdown still stops the endpoint.
+            // The live detector state is copied into the configuration before saving, and a
+            // failure is reported so shutdown still stops the endpoint.
             Ioc.Default.GetService<MainViewModel>()?.MirrorStateToConfig();
             JsonSettingsStore.Save(_statePath, Ioc.Default.GetRequiredService<PhotonPixControlConfiguration>());
         }
-        catch
+        catch (Exception ex)
         {
+            Console.WriteLine("Saving the state failed: " + ex.Message);
         }
 
         // Stop is requested before waiting, otherwise Wait would block until the endpoint exits on

@@ -80,9 +80,9 @@ public class PhotonPixRemoteService : PhotonPixRemote.PhotonPixRemoteBase
             {
                 settings.HighVoltage = (uint)highVoltage;
                 settings.HighVoltageNow = (uint)(controller.HighVoltageNow ?? highVoltage);
-                // Ramping means the measured voltage differs from the set one; with no reading,
-                // HighVoltageNow falls back to the set value, yet ramping is still reported.
-                settings.HighVoltageRamping = controller.HighVoltageNow != highVoltage;
+                // Ramping means the reported voltage differs from the set one; with no reading,
+                // HighVoltageNow falls back to the set value and no ramping is reported.
+                settings.HighVoltageRamping = settings.HighVoltageNow != settings.HighVoltage;
             }
 
             if (controller.ZeroCross is int zeroCross)

@@ -131,7 +131,7 @@ namespace PhotonPixControl.ViewModels
 
 		/// <summary>
 		/// Only digits are read and every other character is skipped, so "1a2" gives 12, "-5" gives
-		/// 5 and an empty string gives 0; the result is then clamped.
+		/// 5 and an empty string gives 0; the result is then clamped, so a long number gives 4095.
 		/// </summary>
 		static int ParseInt(string str)
 		{
@@ -142,6 +142,8 @@ namespace PhotonPixControl.ViewModels
 				{
 					result *= 10;
 					result += str[i] - '0';
+					// Any further digits only make it larger, so it stops before it overflows.
+					if (result > 4095) break;
 				}
 			}
 			return Clamp12Bits(result);
@@ -429,8 +431,8 @@ namespace PhotonPixControl.ViewModels
 			if (value == null)
 			{
 				// A second deselection with nothing open returns early, so the editor fields are
-				// not reset again.
-				if (Controller == null) return;
+				// not reset again. An offline row has no controller but is open all the same.
+				if (CurrentDescription == null) return;
 				Controller = null;
 				CurrentDescription = null;
 				HvValue = 0;

@@ -264,6 +264,14 @@ public class AppTests
         Assert.False(Vm.IsOpen);
         Assert.Equal((0, 0, 0), (Vm.HvValue, Vm.Z0Value, Vm.LlValue));
         await Pump(() => !Row("A999-A999")!.Active);
+
+        // an offline row closes the same way
+        grid.SelectedItem = Row("E555-F666");
+        await Pump(() => Row("E555-F666")!.Active);
+        grid.Focus();
+        Press(window, Key.Enter, PhysicalKey.Enter);
+        Assert.Equal((null, 0), (Vm.CurrentDescription, Vm.HvValue));
+        await Pump(() => !Row("E555-F666")!.Active);
     }
 
     [AvaloniaFact]
