@@ -184,9 +184,8 @@ public class FtDeviceInfo : IEquatable<FtDeviceInfo>, IFtDeviceInfo
     /// <returns>A hash code for the current object.</returns>
     public override int GetHashCode()
     {
-        // The hash uses LocId, which Equals ignores, so two equal instances with different
-        // locations hash differently and may be missed by hashed collections.
-        return (int)LocId + Description.GetHashCode() +
+        // LocId is left out as in Equals, so equal instances at different locations hash alike.
+        return Description.GetHashCode() +
             SerialNumber.GetHashCode();
     }
 }

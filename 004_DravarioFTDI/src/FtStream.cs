@@ -186,7 +186,8 @@ public class FtStream : Stream
     /// stream.</param>
     public override void Write(byte[] buffer, int offset, int count)
     {
-        // The number of bytes the device actually wrote is not checked here.
-        Device.Write(buffer, offset, count);
+        // A device that takes fewer bytes before its write timeout fails the write.
+        if (Device.Write(buffer, offset, count) < count)
+            throw new TimeoutException("The device did not take all bytes before the write timeout.");
     }
 }

@@ -93,9 +93,11 @@ namespace Dravario.DAQ.PhotonPix.Hardware
                         }
                         else
                         {
-                            // update handle
+                            // update handle: reopened once, and the old Pix is closed only here
                             pix.Dispose();
                             reusablePixes.Add(info);
+                            infoMatched[i] = true;
+                            oldPixMatched[j] = true;
                         }
                     }
                 }

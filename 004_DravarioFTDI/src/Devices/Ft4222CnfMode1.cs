@@ -42,12 +42,31 @@ namespace Dravario.FTDI.Devices
 			Gpio = d;
 		}
 
-		public Ft4222CnfMode1(Info info) : this(
-			Ft4222Device.OpenByLocation(info.A),
-			Ft4222Device.OpenByLocation(info.B),
-			Ft4222Device.OpenByLocation(info.C),
-			Ft4222Device.OpenByLocation(info.D))
+		public Ft4222CnfMode1(Info info) : this(OpenByLocation(info))
 		{
+		}
+
+		private Ft4222CnfMode1(Ft4222Device[] devices) : this(devices[0], devices[1], devices[2], devices[3])
+		{
+		}
+
+		/// <summary>
+		/// Opens A to D in order; when one fails, those already opened are closed again.
+		/// </summary>
+		private static Ft4222Device[] OpenByLocation(Info info)
+		{
+			var opened = new List<Ft4222Device>(4);
+			try
+			{
+				foreach (var deviceInfo in new[] { info.A, info.B, info.C, info.D })
+					opened.Add(Ft4222Device.OpenByLocation(deviceInfo));
+			}
+			catch
+			{
+				foreach (var device in opened) device.Dispose();
+				throw;
+			}
+			return opened.ToArray();
 		}
 
 		public static List<Info> Find(IEnumerable<FtDeviceInfo> deviceInfos)

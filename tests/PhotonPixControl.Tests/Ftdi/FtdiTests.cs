@@ -24,6 +24,9 @@ public class FtdiTests
 
         var viaInterface = FtDeviceEnumerator.Instance.EnumerateDevices();
         Assert.Equal(devices.Select(d => d.Description), viaInterface.Select(d => d.Description));
+
+        // the same device at another location is equal and hashes alike
+        Assert.Single(new HashSet<FtDeviceInfo> { Info("X A", 0x10), Info("X A", 0x20) });
     }
 
     private static FtDeviceInfo Info(string description, uint location) => new() { Description = description, LocId = location };
@@ -66,6 +69,12 @@ public class FtdiTests
         }
 
         Assert.All(FtDeviceInfo.EnumerateDevices(), d => Assert.True(d.IsClosed));
+
+        // with interface B held elsewhere the chip does not open, and A is closed again
+        using (Ft4222Device.OpenByLocation(info.B))
+            Assert.ThrowsAny<Exception>(() => new Ft4222CnfMode1(info));
+        Assert.All(FtDeviceInfo.EnumerateDevices(), d => Assert.True(d.IsClosed));
+
         using var byIndex = Ft4222CnfMode1.Open("B431-A234");
         Assert.Equal("PhotonPix B431-A234 B", byIndex.DeviceB.Info.Description);
     }
