@@ -124,7 +124,8 @@ namespace Dravario.Base.Utils
                 throw;
             }
 
-            if (stat.IsRegularFile) {
+            // A link, also one to a directory, is removed itself and never followed.
+            if (stat.IsRegularFile || stat.IsSymlink) {
                 File.Delete(path);
                 return;
             }

@@ -211,6 +211,7 @@ public class NativeTests
         var dir = Directory.CreateTempSubdirectory().FullName;
         File.CreateSymbolicLink(Path.Combine(dir, "link"), outside);
         File.CreateSymbolicLink(Path.Combine(dir, "dangling"), Path.Combine(dir, "gone"));
+        Directory.CreateSymbolicLink(Path.Combine(dir, "folder"), Path.GetDirectoryName(outside)!);
 
         Filesystem.RemoveAll(dir);
 
