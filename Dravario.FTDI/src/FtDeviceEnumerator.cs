@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 using Dravario.FTDI.Native;
 
 namespace Dravario.FTDI;
@@ -27,28 +26,9 @@ public static class FtDeviceEnumerator
         /// <inheritdoc/>
         public List<IFtDeviceInfo> EnumerateDevices()
         {
-            // The native call returns a fresh list of concrete device infos, which is copied into
-            // a list of the interface type because List of a class is not assignable to List of an
-            // interface.
-            List<FtDeviceInfo> list = Ftd2xxNativeMethods.EnumerateDevices();
-
-            int count = list.Count;
-            var result = new List<IFtDeviceInfo>(count);
-            // SetCount sizes the backing array to count without adding items, so the span below
-            // can be filled by index; every slot must be written before the list is returned.
-            CollectionsMarshal.SetCount(result, count);
-            Span<IFtDeviceInfo> span = CollectionsMarshal.AsSpan(result);
-
-            int i = 0;
-            // The list is walked in order, so result keeps the native enumeration order and
-            // indexes.
-            foreach (var info in list)
-            {
-                span[i] = info;
-                i++;
-            }
-
-            return result;
+            // The concrete device infos are copied, in the native enumeration order, into a list of
+            // the interface type, because List of a class is not assignable to List of an interface.
+            return [.. Ftd2xxNativeMethods.EnumerateDevices()];
         }
 
         /// <inheritdoc/>

@@ -20,10 +20,9 @@ public class D7FileReader : IDisposable
 
 	public D7FileReader(string filename, string backend = "", string backendOptions = "")
 	{
-		nint handle = nint.Zero;
 		// If opening with the given backend fails, a second attempt uses the "seven" backend with
 		// "recover full" options; only that result is thrown.
-		var status = NativeMethods.D7Open(filename, true, backend, backendOptions, out handle);
+		var status = NativeMethods.D7Open(filename, true, backend, backendOptions, out nint handle);
 		var e = Status.FromNative(status);
 		if (!e.IsOK)
 			status = NativeMethods.D7Open(filename, true, "seven", "recover full", out handle);
@@ -99,10 +98,7 @@ public class D7FileReader : IDisposable
 		if (items * info.ItemSize != dst.Length)
 			throw new ArgumentException();
 		using var h = dst.Pin();
-		Status.Throw(
-			NativeMethods.D7Read(_handle, dataset, offset, items, h.Pointer)
-			)
-			;
+		Status.Throw(NativeMethods.D7Read(_handle, dataset, offset, items, h.Pointer));
 	}
 
 	public void Close() => Dispose();

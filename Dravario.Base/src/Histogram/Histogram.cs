@@ -214,6 +214,6 @@ namespace Dravario.Base.Histogram
         // Clone into different type
         public Histogram1D<T> Clone<T>()
             where T : INumber<T>
-        { (TCounts underflow, TCounts overflow) bounds; return Clone<T>(out bounds); }
+            => Clone<T>(out _);
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using Dravario.DAQ.PhotonPix.Hardware;
 
 namespace Dravario.DAQ.PhotonPix.Testing
@@ -18,29 +17,15 @@ namespace Dravario.DAQ.PhotonPix.Testing
         public IReadOnlyList<IPhotonPix> PhotonPixList => _pixes;
         public CrazyFuckerHub()
         {
-            var count = 6;
-            var pixes = new List<Pix>(count);
-            // SetCount makes the six slots indexable through the span before they are filled;
-            // every slot is assigned below.
-            CollectionsMarshal.SetCount(pixes, count);
-            var span = CollectionsMarshal.AsSpan(pixes);
-
-            var i = 0;
-
-            span[i] = new() { SerialNumber = "Run-Sim" };
-            i++;
-            span[i] = new() { SerialNumber = "Cr23-Fu46" };
-            i++;
-            span[i] = new() { SerialNumber = "Cr23-Fu47" };
-            i++;
-            span[i] = new() { SerialNumber = "Cr23-Fu48" };
-            i++;
-            span[i] = new() { SerialNumber = "Cr23-Fu49" };
-            i++;
-            span[i] = new() { SerialNumber = "Cr31-Fu10" };
-            i++;
-
-            _pixes = pixes;
+            _pixes =
+            [
+                new() { SerialNumber = "Run-Sim" },
+                new() { SerialNumber = "Cr23-Fu46" },
+                new() { SerialNumber = "Cr23-Fu47" },
+                new() { SerialNumber = "Cr23-Fu48" },
+                new() { SerialNumber = "Cr23-Fu49" },
+                new() { SerialNumber = "Cr31-Fu10" },
+            ];
             _stopwatch = Stopwatch.StartNew();
         }
         public void UpdatePhotonPixList()

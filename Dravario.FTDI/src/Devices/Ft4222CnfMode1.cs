@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace Dravario.FTDI.Devices
@@ -26,19 +25,7 @@ namespace Dravario.FTDI.Devices
 		public Ft4222CnfMode1(
 			Ft4222Device a, Ft4222Device b, Ft4222Device c, Ft4222Device d)
 		{
-			int n = 3;
-			var lst = new List<Ft4222Device>(n);
-			// The list is sized to three slots first and then filled through its span. This avoids
-			// Add calls, and Spi always has exactly three entries.
-			CollectionsMarshal.SetCount(lst, n);
-			var span = CollectionsMarshal.AsSpan(lst);
-			int i = 0;
-			{
-				span[i++] = a;
-				span[i++] = b;
-				span[i++] = c;
-			}
-			Spi = lst;
+			Spi = [a, b, c];
 			Gpio = d;
 		}
 
@@ -157,7 +144,7 @@ namespace Dravario.FTDI.Devices
 		public static Ft4222CnfMode1 Open(string descriptionPrefix)
 		{
 			return Open(
-				Dravario.FTDI.FtDeviceInfo.EnumerateDevices(), descriptionPrefix);
+				FtDeviceInfo.EnumerateDevices(), descriptionPrefix);
 		}
 
 		protected virtual void Dispose(bool disposing)

@@ -206,7 +206,7 @@ namespace PhotonPixControl.ViewModels
 			_config = Ioc.Default.GetRequiredService<PhotonPixControlConfiguration>();
 
 			// if there is "Run-Sim" in configuration a simulator instance is created
-			if ((_config.Detectors.Where((PhotonPixDetectorConfig d) => d.Description == "Run-Sim").Select((PhotonPixDetectorConfig _) => 1)).Any())
+			if (_config.Detectors.Any(d => d.Description == "Run-Sim"))
 				_hub = new CrazyFuckerHub();
 			else
 				_hub = new PhotonPixHub();
@@ -444,7 +444,7 @@ namespace PhotonPixControl.ViewModels
 			}
 
 			// First throws if the selected description is no longer in Detectors.
-			var row = Detectors.Where(x => x.Description == value.Description).ToList().First();
+			var row = Detectors.First(x => x.Description == value.Description);
 			Controller = row.Controller;
 
 			CurrentDescription = value.Description;

@@ -62,8 +62,7 @@ public class AxiLiteRange(IAxiLite axiLite, uint baseAddress, int length)
     /// </summary>
     private IUIntList Read(Range range)
     {
-        var gl = range.GetOffsetAndLength(Length);
-        var (globalOffset, sliceLength) = gl;
+        var (globalOffset, sliceLength) = range.GetOffsetAndLength(Length);
         
         using var addressesList = new UIntList(sliceLength);
         for (int i = 0; i < sliceLength; i++)
