@@ -49,11 +49,11 @@ public class FtProgramData
     {
         // The four strings plus one terminator each must fit in 96 bytes, for example 30 + 10 + 40
         // + 12 + 4 = 96 passes and one more character fails.
-        if (TotalStringsLenth > 96)
+        if (TotalStringsLength > 96)
         {
             throw new Exception($"The Maximum length of the Manufacturer, "
                 + $"ManufacturerId, Description and SerialNumber strings is "
-                + $"48 words (1 word = 2 bytes) ({TotalStringsLenth} > 96)");
+                + $"48 words (1 word = 2 bytes) ({TotalStringsLength} > 96)");
         }
 
         // Manufacturer and Description each add one to the count, so together they may hold at
@@ -99,7 +99,7 @@ public class FtProgramData
     /// The 4 counts one null terminator for each of the four strings, matching the bytes appended
     /// after the raw structure.
     /// </summary>
-    private int TotalStringsLenth =>
+    private int TotalStringsLength =>
         Manufacturer.Length + ManufacturerId.Length + Description.Length +
         SerialNumber.Length + 4;
 
@@ -115,8 +115,8 @@ public class FtProgramData
         }
 
         // Sized exactly for the structure plus the string bytes with their terminators, so ToRaw
-        // and TotalStringsLenth must change together.
-        var ret = new byte[sizeof(FtProgramDataRaw) + TotalStringsLenth];
+        // and TotalStringsLength must change together.
+        var ret = new byte[sizeof(FtProgramDataRaw) + TotalStringsLength];
         fixed (void* ptr = ret)
         {
             FtProgramDataRaw* ptrRaw = (FtProgramDataRaw*)ptr;

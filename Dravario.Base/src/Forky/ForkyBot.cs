@@ -58,7 +58,7 @@ namespace Dravario.Base.Forky
 
     public ForkyBot()
     {
-      var (fields, deps) = VerisionedFileds(GetType());
+      var (fields, deps) = VersionedFields(GetType());
       _inputs = fields.ToArray();
       _outputs = deps.ToArray();
     }
@@ -67,7 +67,7 @@ namespace Dravario.Base.Forky
     /// ForkyVar and ForkyMem fields become outputs, and ForkyRef and ForkyPtr fields become inputs.
     /// Fields that are null when the constructor runs are skipped.
     /// </summary>
-    private (List<IForkyRef>, List<IForkyNode>) VerisionedFileds(Type type)
+    private (List<IForkyRef>, List<IForkyNode>) VersionedFields(Type type)
     {
       var rvFields = new List<IForkyRef>();
       var rvDeps = new List<IForkyNode>();

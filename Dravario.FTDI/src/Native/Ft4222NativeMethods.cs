@@ -156,7 +156,7 @@ namespace Dravario.FTDI.Native
 
 			// Only the three listed chip version words map to A, B or C; any other value is
 			// reported as D.
-			var x = ver.ChipVersion switch
+			var chipRevision = ver.ChipVersion switch
 			{
 				0x42220100 => "A",
 				0x42220200 => "B",
@@ -164,9 +164,9 @@ namespace Dravario.FTDI.Native
 				_ => "D"
 			};
 			// Uses only the top two bytes of the DLL version; for example 0x01040000 gives "1.4".
-			var y = $"{(ver.DllVersion >> 24) & 0xFF}.{(ver.DllVersion >> 16) & 0xFF}";
+			var dllVersion = $"{(ver.DllVersion >> 24) & 0xFF}.{(ver.DllVersion >> 16) & 0xFF}";
 
-			return (x, y);
+			return (chipRevision, dllVersion);
 		}
 
 		internal static void SetClock(

@@ -212,7 +212,7 @@ namespace Dravario.FTDI.Native
 		[DllImport(dll_)]
 		[SuppressUnmanagedCodeSecurity]
 		internal static extern uint FT_GetQueueStatus(
-			nint ftHandle, ref UInt32 dwBaudRate);
+			nint ftHandle, ref UInt32 lpdwAmountInRxQueue);
 
 		[DllImport(dll_)]
 		[SuppressUnmanagedCodeSecurity]
@@ -474,9 +474,9 @@ namespace Dravario.FTDI.Native
 		internal static int GetQueueStatus(
 			nint handle)
 		{
-			uint status = 0;
-			ThrowIfFail(FT_GetQueueStatus(handle, ref status));
-			return (int)status;
+			uint amountInRxQueue = 0;
+			ThrowIfFail(FT_GetQueueStatus(handle, ref amountInRxQueue));
+			return (int)amountInRxQueue;
 		}
 
 		internal static unsafe int Read(

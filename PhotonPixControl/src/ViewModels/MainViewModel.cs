@@ -43,11 +43,11 @@ namespace PhotonPixControl.ViewModels
 		
 		[ObservableProperty]
 		[NotifyPropertyChangedFor(nameof(HvString))]
-		private int _HvValue;
+		private int _hvValue;
 		
 		[ObservableProperty]
 		[NotifyPropertyChangedFor(nameof(Z0String))]
-		private int _Z0Value;
+		private int _z0Value;
 		
 		[ObservableProperty]
 		public bool _photocathodeOn;
@@ -285,28 +285,28 @@ namespace PhotonPixControl.ViewModels
 				{
 				    if (addedAlready.Contains(dev_serials[i])) continue;
 
-				    var x = dev_serials[i];
-				    Console.WriteLine("Adding: " + x);
+				    var serial = dev_serials[i];
+				    Console.WriteLine("Adding: " + serial);
 
 				    // The index i addresses both lists because dev_serials was projected from
 				    // devList in the same order.
-				    var row = new PhotonPixRowEntry(x, devList[i]);
+				    var row = new PhotonPixRowEntry(serial, devList[i]);
 				    var dev = devList[i];
 
 				    // Avalonia.Threading context
 				    Dispatcher.UIThread.Post(() => { Detectors.Add(row); });
 
-				    if (_config.HighVoltageLimits.TryGetValue(x, out var a))
+				    if (_config.HighVoltageLimits.TryGetValue(serial, out var limit))
 				    {
-				        dev.HighVoltageLimit = a;
-				        row.HighVoltageLimit = a;
+				        dev.HighVoltageLimit = limit;
+				        row.HighVoltageLimit = limit;
 				    }
 
-				    var hasConfigEntry = _config.Detectors.Where(o => o.Description == x).ToList();
+				    var configEntries = _config.Detectors.Where(o => o.Description == serial).ToList();
 
-				    if (hasConfigEntry.Count != 0)
+				    if (configEntries.Count != 0)
 				    {
-				        var cfg = hasConfigEntry.First();
+				        var cfg = configEntries.First();
 
 				        // If writing the configured values fails, the new row is removed again
 				        // instead of staying half initialised.
@@ -338,8 +338,8 @@ namespace PhotonPixControl.ViewModels
 					{
 						var offline = PhotonPixRowEntry.Offline(cfg);
 
-						if (_config.HighVoltageLimits.TryGetValue(cfg.Description, out int a))
-							offline.HighVoltageLimit = a;
+						if (_config.HighVoltageLimits.TryGetValue(cfg.Description, out int limit))
+							offline.HighVoltageLimit = limit;
 
 						// Avalonia.Threading context
 						Dispatcher.UIThread.Post(() => { Detectors.Add(offline); });
