@@ -5,6 +5,7 @@ using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using Dravario.Base.Utils;
+using Dravario.DAQ.PhotonPix.Hardware;
 
 namespace PhotonPixControl.Configuration;
 
@@ -72,7 +73,7 @@ public class PhotonPixControlConfiguration
         HighVoltageLimits = cfg.Detectors
             .GroupBy(d => d.Description)
             .ToDictionary(g => g.Key, g => Math.Clamp((int)g.Min(d => d.HighVoltage),
-                0, 4095));
+                0, HighVoltageRamp.FullScale));
     }
 
     private static PhotonPixControlConfiguration? TryReadAll(string path)
